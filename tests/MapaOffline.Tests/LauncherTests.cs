@@ -49,7 +49,8 @@ public class LauncherTests
     [Fact]
     public void VerifyLogsStderrWhenTheScriptFails()
     {
-        string dir = Folder("[Console]::Error.WriteLine('mapa roto')\nexit 3", true);
+        // More than a pipe buffer of stderr must still reach the log.
+        string dir = Folder("[Console]::Error.Write('x' * 100000)\n[Console]::Error.WriteLine('mapa roto')\nexit 3", true);
         Assert.Equal(1, Verify(dir));
         Assert.Contains("mapa roto", File.ReadAllText(Path.Combine(dir, "Logs", "acceso.log")));
     }
