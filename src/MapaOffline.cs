@@ -104,7 +104,7 @@ internal class MapaOffline : Form
         // After the await, execution continues on the UI thread, so the controls can be updated
         // directly. The 600 ms pause keeps the success message visible before Close ends
         // Application.Run.
-        try { await System.Threading.Tasks.Task.Run(() => RunLauncher(root, false)); Shortcut(); status.Text = "Mapa abierto. Ya podés consultar los recursos."; await System.Threading.Tasks.Task.Delay(600); Close(); }
+        try { await Task.Run(() => RunLauncher(root, false)); Shortcut(); status.Text = "Mapa abierto. Ya podés consultar los recursos."; await Task.Delay(600); Close(); }
         catch (Exception ex) { status.Text = ex.Message; progress.Visible = false; retry.Visible = true; }
     }
 
