@@ -79,7 +79,7 @@ internal class MapaOffline : Form
             // Waits at most 30000 ms, then kills the process, ignoring any failure to kill it.
             // Stderr is read while waiting, so a full pipe cannot block the script. A non-zero exit
             // code overwrites Logs/acceso.log with that output.
-            Task<string> errRead = p.StandardError.ReadToEndAsync(); bool exited = p.WaitForExit(30000); if (!exited) { try { p.Kill(); } catch {} throw new Exception("El inicio demoró demasiado. Volvé a intentar; si persiste, revisá la carpeta Logs."); } string err = errRead.Result; if (p.ExitCode != 0) { Directory.CreateDirectory(Path.Combine(folder, "Logs")); File.WriteAllText(Path.Combine(folder, "Logs", "acceso.log"), err); throw new Exception("No se pudo abrir el mapa. Cerrá otras copias de PC FULL y volvé a intentar. El detalle quedó en Logs/acceso.log."); }
+            Task<string> errRead = p.StandardError.ReadToEndAsync(); if (!p.WaitForExit(30000)) { try { p.Kill(); } catch {} throw new Exception("El inicio demoró demasiado. Volvé a intentar; si persiste, revisá la carpeta Logs."); } string err = errRead.Result; if (p.ExitCode != 0) { Directory.CreateDirectory(Path.Combine(folder, "Logs")); File.WriteAllText(Path.Combine(folder, "Logs", "acceso.log"), err); throw new Exception("No se pudo abrir el mapa. Cerrá otras copias de PC FULL y volvé a intentar. El detalle quedó en Logs/acceso.log."); }
         }
     }
 
