@@ -90,10 +90,10 @@ internal class MapaOffline : Form
             // The shortcut is created through late binding to the COM object, and any failure is
             // swallowed so it never turns a successful launch into an error.
             dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
-            dynamic s = shell.CreateShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Mapa Offline.lnk"));
+            dynamic shortcut = shell.CreateShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Mapa Offline.lnk"));
             // The ",0" suffix picks the first icon in the executable. Save replaces any existing
             // shortcut of that name.
-            s.TargetPath = Application.ExecutablePath; s.WorkingDirectory = root; s.IconLocation = Application.ExecutablePath + ",0"; s.Description = "Consultar calles, recursos y fotografías sin internet"; s.Save();
+            shortcut.TargetPath = Application.ExecutablePath; shortcut.WorkingDirectory = root; shortcut.IconLocation = Application.ExecutablePath + ",0"; shortcut.Description = "Consultar calles, recursos y fotografías sin internet"; shortcut.Save();
         }
         catch {}
     }
